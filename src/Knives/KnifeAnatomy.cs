@@ -32,6 +32,15 @@ internal readonly struct ArmPose
 }
 
 /// <summary>
+/// Values of FingerChain.Kind, the index into thumb, index, middle, ring and pinky.
+/// </summary>
+internal static class FingerKind
+{
+    internal const int Thumb = 0;
+    internal const int IndexMiddle = 1;
+}
+
+/// <summary>
 /// A three-joint finger found by bone naming, with an optional tip bone; Kind selects thumb (0) or
 /// finger handling.
 /// </summary>

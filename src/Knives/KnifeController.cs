@@ -102,7 +102,7 @@ internal sealed class KnifeController
             // Compares activity before and after Tick so the start is logged once, on the frame
             // the session turns active.
             bool wasActive = session.Active;
-            session.Tick(Time.time, requested, fullHolster: true);
+            session.Tick(Time.time, requested, eligible: true);
             if (!wasActive && session.Active)
             {
                 log.LogInfo($"Inspect started: {knifeProfile.Name} (ID {knifeProfile.OfflineID}).");
@@ -357,7 +357,7 @@ internal sealed class KnifeController
                 candidate != weapon)
             { Stop(); return; }
 
-            session.Tick(Time.time, false, fullHolster: true);
+            session.Tick(Time.time, false, eligible: true);
             if (!session.Active) { Stop(); return; }
             Camera? camera = renderCamera;
             if (camera == null || rightSolver == null || !rightSolver.initiated)
