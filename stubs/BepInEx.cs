@@ -6,17 +6,19 @@ using BepInEx.Logging;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPluginAttribute(string guid, string name, string version) : Attribute
+    public sealed class BepInPluginAttribute : Attribute
     {
-        public string GUID { get; } = guid;
-        public string Name { get; } = name;
-        public string Version { get; } = version;
+        public BepInPluginAttribute(string guid, string name, string version) => Name = name;
+
+        public string Name { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInProcessAttribute(string processName) : Attribute
+    public sealed class BepInProcessAttribute : Attribute
     {
-        public string ProcessName { get; } = processName;
+        public BepInProcessAttribute(string processName)
+        {
+        }
     }
 }
 

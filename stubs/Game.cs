@@ -117,6 +117,5 @@ public static class GameStateManager
 
 public enum eGameStateName
 {
-    Lobby,
     InLevel,
 }

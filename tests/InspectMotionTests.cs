@@ -77,19 +77,22 @@ public sealed class InspectMotionTests
     }
 
     [Fact]
-    public void MeasureGripRefusesNoVerticesAndMeasuresTheCrossSectionOfABox()
+    public void MeasureGripRefusesNoVerticesAndMeasuresTheHandleAroundTheGrip()
     {
-        // Forward along z, thickness along x.
+        // Forward along z, thickness along x: a handle box and a thinner, taller blade box ahead of it.
         KnifeProfile profile = KnifeProfile.Supported[0];
         Assert.Throws<ArgumentException>(() => profile.MeasureGrip(Array.Empty<Vector3>(), Vector3.Zero));
-        Vector3[] box = new Vector3[8];
-        for (int i = 0; i < 8; i++)
-            box[i] = new Vector3(0.01f, 0.002f, 0.02f) + new Vector3((i & 1) == 0 ? -0.015f : 0.015f,
-                (i & 2) == 0 ? -0.02f : 0.02f, (i & 4) == 0 ? -0.1f : 0.1f);
-        (Vector3 center, float half) = profile.MeasureGrip(box, new Vector3(0.3f, 0.3f, 0.05f));
-        Assert.True(Vector3.Distance(new Vector3(0.01f, 0.002f, 0.05f), center) < 1E-5f, center.ToString());
+        Vector3[] knife = new Vector3[16];
+        for (int i = 0; i < 16; i++)
+            knife[i] = i < 8 ? new Vector3(0.01f, 0.002f, 0) + Corner(i, new Vector3(0.015f, 0.013f, 0.05f))
+                : new Vector3(0.01f, 0.012f, 0.12f) + Corner(i, new Vector3(0.002f, 0.014f, 0.07f));
+        (Vector3 center, float half) = profile.MeasureGrip(knife, new Vector3(0.3f, 0.3f, -0.03f));
+        Assert.True(Vector3.Distance(new Vector3(0.01f, 0.002f, -0.03f), center) < 1E-5f, center.ToString());
         Assert.Equal(0.015f, half, 5);
     }
+
+    private static Vector3 Corner(int i, Vector3 half) =>
+        half * new Vector3((i & 1) == 0 ? -1 : 1, (i & 2) == 0 ? -1 : 1, (i & 4) == 0 ? -1 : 1);
 
     private static float Bend(Vector3[] points, int joint) => MathF.Acos(Math.Clamp(Vector3.Dot(
         Vector3.Normalize(points[joint] - points[joint - 1]), Vector3.Normalize(points[joint + 1] - points[joint])), -1, 1)) * 180 / MathF.PI;

@@ -50,20 +50,23 @@ public sealed class MotionTests
     [Fact]
     public void PresentationPivotFitsEveryOffsetInsideTheFrameAtAnyRoll()
     {
-        ViewFrame frame = new(-0.4f, 0.45f, -0.3f, 0.05f, 0.04f);
         Vector3[] offsets = new Vector3[8];
         for (int i = 0; i < 8; i++)
-            offsets[i] = new Vector3((i & 1) == 0 ? -0.02f : 0.02f, (i & 2) == 0 ? -0.1f : 0.05f, (i & 4) == 0 ? -0.05f : 0.2f);
-        Vector3 pivot = Motion.PresentationPivot(offsets, frame);
-        foreach (float reverse in new[] { 0f, 0.3f, 1f })
+            offsets[i] = new Vector3((i & 1) == 0 ? -0.02f : 0.02f, (i & 2) == 0 ? -0.15f : 0.08f, (i & 4) == 0 ? -0.1f : 0.5f);
+        // In a narrow frame the width and height set the depth, in a wide one the near plane.
+        foreach (ViewFrame frame in new ViewFrame[] { new(-0.4f, 0.45f, -0.3f, 0.05f, 0.04f), new(-2, 2, -2, 2, 0.6f) })
         {
-            Quaternion rotation = Motion.Rotation(Motion.Keys[2] with { Reverse = reverse });
-            foreach (Vector3 offset in offsets)
+            Vector3 pivot = Motion.PresentationPivot(offsets, frame);
+            foreach (float reverse in new[] { 0f, 0.3f, 1f })
             {
-                Vector3 point = pivot + Vector3.Transform(offset, rotation);
-                Assert.InRange(point.X, frame.Left * point.Z - 1E-4f, frame.Right * point.Z + 1E-4f);
-                Assert.InRange(point.Y, frame.Bottom * point.Z - 1E-4f, frame.Top * point.Z + 1E-4f);
-                Assert.True(point.Z >= frame.Near);
+                Quaternion rotation = Motion.Rotation(Motion.Keys[2] with { Reverse = reverse });
+                foreach (Vector3 offset in offsets)
+                {
+                    Vector3 point = pivot + Vector3.Transform(offset, rotation);
+                    Assert.InRange(point.X, frame.Left * point.Z - 1E-4f, frame.Right * point.Z + 1E-4f);
+                    Assert.InRange(point.Y, frame.Bottom * point.Z - 1E-4f, frame.Top * point.Z + 1E-4f);
+                    Assert.True(point.Z >= frame.Near);
+                }
             }
         }
     }

@@ -48,6 +48,7 @@ public sealed class RigTests
         Transform hand = new GameObject("Hand").transform;
         Chain(Game.Node(hand, "Palm", new Vector3(0, 0, 0.02f)), "Palm_Index", 4);
         Chain(hand, "R_Index", 4);
+        Chain(Game.Node(hand, "Wrist", new Vector3(0, 0, 0.01f)), "Wrist_Index", 4);
         Chain(hand, "R_Middle", 2);
         Assert.Equal("R_Index1", FingerChain.Find(hand, "index", 1).Name);
         Assert.Null(FingerChain.Find(hand, "middle", 2));
