@@ -1,6 +1,6 @@
 // Stand-in for the game, the host program that loads the plug-in: the classes and members that the
 // plug-in reads, with plain values that the example host sets. The methods that the plug-in patches
-// are real methods, kept from inlining so that the patches run, and change the state they name.
+// are real methods, kept from inlining so that the patches run; those that change state change it.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using RootMotion.FinalIK;
