@@ -85,7 +85,7 @@ public sealed class Game
 
     public Camera Camera { get; }
 
-    public ItemEquippable Item { get; set; }
+    public ItemEquippable Item { get; }
 
     public static bool IsEvent(string name) => Events.Contains(name) || Enum.TryParse(name, out InputAction _);
 
@@ -139,7 +139,11 @@ public sealed class Game
     public string[] Moved() => gamePose.Where(pose => !pose.Bone.localPosition.Equals(pose.Position) ||
         !pose.Bone.localRotation.Equals(pose.Rotation)).Select(pose => pose.Bone.name).ToArray();
 
-    public static string GearJson(uint id) => $"{{\"Name\":\"Offline gear {id}\",\"Ver\":1}}";
+    private static string GearJson(uint id) => $"{{\"Name\":\"Offline gear {id}\",\"Ver\":1}}";
+
+    // The gear of that offline id, carrying its offline instance id.
+    private static GearIDRange OfflineGear(uint id) =>
+        new(GearJson(id)) { PlayfabItemInstanceId = "OfflineGear_ID_" + id };
 
     public static Transform Node(Transform parent, string name, Vector3 position)
     {
@@ -168,7 +172,7 @@ public sealed class Game
             new Vector3(0.008f, 0.02f, 0.015f));
         weapon.MuzzleAlign = Node(weapon.transform, "MuzzleAlign", hand + new Vector3(0, 0.055f, 0.19f));
         weapon.IsFirstPerson = weapon.IsEnabled = weapon.m_isWielded = true;
-        weapon.GearIDRange = new GearIDRange(GearJson(id)) { PlayfabItemInstanceId = "OfflineGear_ID_" + id };
+        weapon.GearIDRange = OfflineGear(id);
         return weapon;
     }
 
@@ -190,7 +194,7 @@ public sealed class Game
         }
         knife.GearPartHolder = new GearPartHolder { MeleeHandlePart = handle.gameObject, MeleeHeadPart = blade?.gameObject };
         knife.IsFirstPerson = knife.IsEnabled = knife.m_isWielded = true;
-        knife.GearIDRange = new GearIDRange(GearJson(id)) { PlayfabItemInstanceId = "OfflineGear_ID_" + id };
+        knife.GearIDRange = OfflineGear(id);
         return knife;
     }
 
