@@ -265,8 +265,7 @@ internal static class InspectMotion
 
         for (var pass = 0; pass < 10; pass++)
         {
-            // Stops once the tip is within 0.05 units of the target (squared 2.5e-9... i.e. 5e-5
-            // units).
+            // Stops once the tip is within 5e-5 units (0.05 mm) of the target, 2.5e-9 squared.
             if (Vector3.DistanceSquared(points[joints], target) < .0000000025f) break;
             for (var i = joints - 1; i >= 0; i--)
             {
