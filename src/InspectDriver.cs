@@ -60,9 +60,9 @@ public sealed class InspectDriver : MonoBehaviour
             // from the game's own pose.
             knife.RestorePose();
             revolver.RestorePose();
-            bool purchaseRequested = Input.GetKeyDown(KeyCode.G);
-            knife.Update(holder, purchaseRequested);
-            revolver.BeforeHolderUpdate(holder, purchaseRequested);
+            bool inspectRequested = Input.GetKeyDown(KeyCode.G);
+            knife.Update(holder, inspectRequested);
+            revolver.BeforeHolderUpdate(holder, inspectRequested);
         }
         catch (System.Exception error)
         {
