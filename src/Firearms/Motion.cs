@@ -12,7 +12,7 @@ internal static class Motion
         new(1.15f,1,-0.012f,1,0.65f), new(1.55f,1,0,1,1), new(2.05f,1,0.045f,1,1),
         new(2.95f,1,0.88f,1,1), new(3.45f,1,1,1,1), new(3.95f,1,0.92f,1,1), new(4.9f,1,0.07f,1,1),
         new(5.35f,1,0,1,1), new(5.7f,1,-0.015f,1,0.5f), new(6.1f,0.82f,-0.03f,0.96f,0),
-        new(6.8f,0,-0.03f,0,0)
+        new(DURATION,0,-0.03f,0,0)
     };
 
     internal static PoseKey Sample(float time)

@@ -70,7 +70,7 @@ internal sealed class RevolverController
             {
                 // 6.8 seconds after the pose starts the inspection ends; switching to another
                 // weapon also ends it.
-                if (candidate != weapon || (poseStarted && Time.time - startedAt >= 6.8F))
+                if (candidate != weapon || (poseStarted && Time.time - startedAt >= Motion.DURATION))
                     Stop();
                 else
                     holder.DontRelax();
@@ -171,7 +171,7 @@ internal sealed class RevolverController
             // animated pose rather than last frame's override.
             RestorePose();
             if (!itemCamera || !weapon || !hammer || !Eligible(holder, out BulletWeapon current) ||
-                current != weapon || (poseStarted && Time.time - startedAt >= 6.8F))
+                current != weapon || (poseStarted && Time.time - startedAt >= Motion.DURATION))
             {
                 Stop();
                 return;
@@ -184,7 +184,7 @@ internal sealed class RevolverController
                     return;
                 startedAt = Time.time;
                 poseStarted = true;
-                log.LogInfo($"R66 inspection started; bounds={boundPoints.Length}; duration={6.8F}; cameraFOV={itemCamera.fieldOfView:F1}.");
+                log.LogInfo($"R66 inspection started; bounds={boundPoints.Length}; duration={Motion.DURATION}; cameraFOV={itemCamera.fieldOfView:F1}.");
             }
             // Captures happen before any write so RestorePose can return every changed transform
             // to this frame's animated values.

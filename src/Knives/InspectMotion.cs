@@ -16,7 +16,7 @@ internal static class InspectMotion
     /// and end at DURATION or the segment search in Sample can divide by zero or run past the
     /// array.
     /// </summary>
-    private static readonly float[] Times = { 0, .9f, 1.5f, 2.4f, 3.2f, 4.1f, 4.3f, 5.2f };
+    private static readonly float[] Times = { 0, .9f, 1.5f, 2.4f, 3.2f, 4.1f, 4.3f, DURATION };
     private static readonly MotionSample[] Keys =
     {
         new(0, 0), new(1, 0), new(1, 0), new(0, 1),
