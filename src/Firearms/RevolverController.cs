@@ -92,8 +92,8 @@ internal sealed class RevolverController
             weapon = candidate;
             rightArm = new ArmBinding(body.m_rightHandIK);
             leftArm = new ArmBinding(body.m_leftHandIK);
-            indexFinger = FingerChain.Find(rightArm.HandTransform, "index", 1);
-            thumb = FingerChain.Find(rightArm.HandTransform, "thumb", 0);
+            indexFinger = FingerChain.Find(rightArm.HandTransform, "index", FingerKind.Index);
+            thumb = FingerChain.Find(rightArm.HandTransform, "thumb", FingerKind.Thumb);
             if (indexFinger is null || thumb is null)
             {
                 log.LogWarning("Inspect skipped: the right-hand finger rig is unavailable.");

@@ -209,12 +209,12 @@ internal static class InspectMotion
         var along = tip - pivot;
         along -= axis * Vector3.Dot(along, axis);
         var presentationRefinement = GripRollWeight(sample);
-        // Only finger 1 follows the grip roll, at 35 percent; the others get only the arch lift.
-        var directCompensation = finger == 1 ? .35f : 0;
+        // Only the index finger follows the grip roll, at 35 percent; the others get only the arch lift.
+        var directCompensation = finger == FingerKind.Index ? .35f : 0;
         // The 4·u·(1-u) term peaks at UprightA 0.5 and vanishes at both ends, while the linear
         // term keeps a small lift at full upright.
-        var archLift = (finger == 1 ? .0015f : .004f) * 4 * sample.UprightA * (1 - sample.UprightA)
-                       + (finger == 1 ? .0005f : .0015f) * sample.UprightA;
+        var archLift = (finger == FingerKind.Index ? .0015f : .004f) * 4 * sample.UprightA * (1 - sample.UprightA)
+                       + (finger == FingerKind.Index ? .0005f : .0015f) * sample.UprightA;
         var spin = Turn(axis, rollDegrees * presentationRefinement * directCompensation);
         return pivot + Vector3.Transform(tip - pivot, spin) +
                Vector3.Transform(Unit(along, Vector3.UnitX) * archLift, spin);

@@ -37,7 +37,7 @@ internal readonly struct ArmPose
 internal static class FingerKind
 {
     internal const int Thumb = 0;
-    internal const int IndexMiddle = 1;
+    internal const int Index = 1;
 }
 
 /// <summary>
@@ -232,11 +232,11 @@ internal sealed class FingerChain
         positions[3] = new(tipPosition.x, tipPosition.y, tipPosition.z);
         // The thumb target also uses the base joint and a side axis with half width; other fingers
         // use only the tip and axis.
-        System.Numerics.Vector3 target = Kind == 0
+        System.Numerics.Vector3 target = Kind == FingerKind.Thumb
             ? InspectMotion.ThumbTarget(positions[3], positions[0], pivot, axis, sideAxis, halfWidth, degrees,
                 sample)
             : InspectMotion.FingerTarget(positions[3], pivot, axis, degrees, sample, Kind);
-        FingerPose pose = InspectMotion.PoseFinger(positions, rotations, target, Kind == 0);
+        FingerPose pose = InspectMotion.PoseFinger(positions, rotations, target, Kind == FingerKind.Thumb);
         for (int i = 0; i < 3; i++)
         {
             System.Numerics.Quaternion rotation = pose.Rotations[i];

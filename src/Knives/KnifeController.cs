@@ -308,7 +308,7 @@ internal sealed class KnifeController
         // per binding.
         gripRollDegrees = float.NaN;
         if (!fingers.Exists(f => f.Kind == FingerKind.Thumb) ||
-            !fingers.Exists(f => f.Kind == FingerKind.IndexMiddle))
+            !fingers.Exists(f => f.Kind == FingerKind.Index))
         {
             // Missing pinch fingers only reduce the pinch; binding still succeeds.
             log.LogWarning("Inspect pinch: thumb/index chain unavailable; blade roll remains active.");
