@@ -40,7 +40,7 @@ internal sealed class ArmBinding
     internal static bool CanBind(LimbIK limb, Transform item)
     {
         if (!limb || limb.solver == null || !limb.solver.initiated) return false;
-        var solver = (IKSolverTrigonometric)limb.solver;
+        var solver = limb.solver;
         var upper = solver.bone1?.transform;
         var lower = solver.bone2?.transform;
         var hand = solver.bone3?.transform;
