@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using MastabaInspect.Firearms;
 using UnityEngine;
 
 namespace MastabaInspect.Knives;

@@ -1,6 +1,3 @@
-using System.Numerics;
-using UnityEngine;
-
 namespace MastabaInspect.Knives;
 
 internal readonly struct MotionSample
