@@ -77,20 +77,20 @@ internal static class FingerAlignment
         }
         var opening = Quaternion.CreateFromAxisAngle(Vector3.Normalize(bendAxis),
             desiredAngle - rootAngle);
-        var base1 = Motion.FromTo(root + Vector3.Transform(first, opening), delta);
+        var baseRotation = Motion.FromTo(root + Vector3.Transform(first, opening), delta);
         // The angle of a unit quaternion is 2·acos|w|. Using the absolute value keeps the shorter
         // way round.
-        float baseAngle = 2f * MathF.Acos(Math.Clamp(MathF.Abs(base1.W), 0f, 1f));
+        float baseAngle = 2f * MathF.Acos(Math.Clamp(MathF.Abs(baseRotation.W), 0f, 1f));
         if (baseAngle > THUMB_ROOT_LIMIT)
-            base1 = Quaternion.Slerp(Quaternion.Identity, base1,
+            baseRotation = Quaternion.Slerp(Quaternion.Identity, baseRotation,
                 THUMB_ROOT_LIMIT / baseAngle);
         // Blend both rotations independently instead of the combined product.
-        base1 = Quaternion.Slerp(Quaternion.Identity, base1, weight);
+        baseRotation = Quaternion.Slerp(Quaternion.Identity, baseRotation, weight);
         opening = Quaternion.Slerp(Quaternion.Identity, opening, weight);
-        var total = Quaternion.Normalize(base1 * opening);
+        var total = Quaternion.Normalize(baseRotation * opening);
         return new[]
         {
-            Quaternion.Normalize(base1 * rotations[0]),
+            Quaternion.Normalize(baseRotation * rotations[0]),
             Quaternion.Normalize(total * rotations[1]),
             Quaternion.Normalize(total * rotations[2]),
         };
