@@ -273,10 +273,9 @@ internal sealed class KnifeController
             if (chain != null) fingers.Add(chain);
         }
         Bounds gripBounds = handleFilter.sharedMesh.bounds;
-        Vector3 handleFallbackCenter = handleFilter.transform.TransformPoint(gripBounds.center);
+        Vector3 handleCenter = handleFilter.transform.TransformPoint(gripBounds.center);
         Vector3 observedGrip = item.RightHandGripTrans != null
             ? item.RightHandGripTrans.position : hand.position;
-        Vector3 handleCenter = handleFallbackCenter;
         // The default half width is the handle mesh's local X extent. Integrated blades replace it
         // with a measured value.
         float halfWidth = gripBounds.extents.x;
