@@ -209,7 +209,8 @@ internal static class InspectMotion
         var along = tip - pivot;
         along -= axis * Vector3.Dot(along, axis);
         var presentationRefinement = GripRollWeight(sample);
-        // Only the index finger follows the grip roll, at 35 percent; the others get only the arch lift.
+        // Only the index finger follows the grip roll, at 35 percent; the others get only the arch
+        // lift.
         var directCompensation = finger == FingerKind.Index ? .35f : 0;
         // The 4·u·(1-u) term peaks at UprightA 0.5 and vanishes at both ends, while the linear
         // term keeps a small lift at full upright.
